@@ -9,7 +9,7 @@ namespace WelneTor.Services;
 
 public static class CaltanoApi
 {
-    public const string BaseUrl = "https://api.vpnprovider.example";
+    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("CALTANO_API_URL") ?? "https://api.vpnprovider.example";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
     public record ValidateResult(bool Valid, string Status, int DaysLeft);

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace WelneTor;
+
+public partial class App : Application
+{
+}
