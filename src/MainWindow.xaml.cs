@@ -306,9 +306,9 @@ public partial class MainWindow : Window
         SrvFIPing.Text = _selectedNode == "fi" ? "52 ms ✓" : "52 ms";
         SrvMYPing.Text = _selectedNode == "my" ? "182 ms ✓" : "182 ms";
         // Cyan for the selected node, pink for the others
-        SrvISPing.Foreground = _selectedNode == "is" ? (Brush)FindResource("Cyan") : new SolidColorBrush(Color.FromRgb(255, 122, 182));
-        SrvFIPing.Foreground = _selectedNode == "fi" ? (Brush)FindResource("Cyan") : new SolidColorBrush(Color.FromRgb(255, 122, 182));
-        SrvMYPing.Foreground = _selectedNode == "my" ? (Brush)FindResource("Cyan") : new SolidColorBrush(Color.FromRgb(255, 122, 182));
+        SrvISPing.Foreground = _selectedNode == "is" ? (Brush)FindResource("Cyan") : Fail;
+        SrvFIPing.Foreground = _selectedNode == "fi" ? (Brush)FindResource("Cyan") : Fail;
+        SrvMYPing.Foreground = _selectedNode == "my" ? (Brush)FindResource("Cyan") : Fail;
     }
 
     // ============================== ACCOUNT ==============================
