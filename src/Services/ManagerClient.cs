@@ -59,16 +59,16 @@ public static class ManagerClient
     {
         try
         {
-            using var pipe = new NamedPipeClientStream(".", "WELNETORManager", PipeDirection.InOut);
+            using var pipe = new NamedPipeClientStream(".", ManagerControl.ServiceName, PipeDirection.InOut);
             await pipe.ConnectAsync(5000);
             var utf8 = new UTF8Encoding(false);
             using var w = new StreamWriter(pipe, utf8) { AutoFlush = true };
             using var r = new StreamReader(pipe, utf8);
             await w.WriteAsync(payload);
             string? reply = await r.ReadLineAsync();
-            string up = (reply ?? "").Trim();
-            if (up == "OK") return "ok";
-            return up.StartsWith("ERR:") ? up.Substring(4) : "manager_error";
+            string line = (reply ?? "").Trim();
+            if (line == "OK") return "ok";
+            return line.StartsWith("ERR:") ? line.Substring(4) : "manager_error";
         }
         catch { return "manager_unreachable"; }
     }
